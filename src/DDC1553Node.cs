@@ -39,6 +39,8 @@ namespace arinc_1553_CSharpGUI
         public const ushort ACE_FRAME_MINOR = 2;
         public const ushort ACE_FRAME_MAJOR = 0;
         public const ushort ACE_BC_BSW_CHNL = 0x2000;
+        // Block status: one of the error bits is set, and GetAceBSWExtErrorStr tells which
+        public const ushort ACE_BC_BSW_ERRFLG = 0x1000;
         public const ushort ACE_BCCTRL_RT_TO_RT = 0x0001;
         public const ushort ACE_BC_MSGLOC_NEXT_PURGE = 0;
         public const ushort ACE_BC_MSGLOC_LATEST_PURGE = 2;
@@ -525,7 +527,7 @@ namespace arinc_1553_CSharpGUI
             return  (result);
         }
 
-        private short WriteMsg2DataBlk(Msg1553 pMsg, ushort[] buffer)
+        public short WriteMsg2DataBlk(Msg1553 pMsg, ushort[] buffer)
         {
             short result;
             ushort WC;
@@ -734,7 +736,7 @@ namespace arinc_1553_CSharpGUI
 
             // Compares the exact strings returned by the library, including trailing spaces. Any
             // text that does not match stays "Unknown error".
-            if (msgString == "INVWD") ResultString = "Invalid Word";
+            if (msgString == "INVWD ") ResultString = "Invalid Word";
             else if (msgString == "INSYN ") ResultString = "Invalid Sync in Word";
             else if (msgString == "WDCNT ") ResultString = "Invalid Word Count";
             else if (msgString == "NOGAP ") ResultString = "No Gap in RT Response";

@@ -528,7 +528,7 @@ namespace arinc_1553_CSharpGUI
             threadRx.Start();
         }
 
-        private byte ReverseBits(byte b)
+        public static byte ReverseBits(byte b)
         {
             // Reverses the bit order of one byte in three steps: swap the nibbles, then the bit
             // pairs, then adjacent bits. Example: 0x01 -> 0x10 -> 0x40 -> 0x80.

@@ -147,7 +147,7 @@ namespace arinc_1553_CSharpGUI
                     retVal = -1;
                 }
             }
-            else if (this.dataType == "CODED")
+            else if (this.dataType.ToUpper() == "CODED")
             {
                 eguParaValue.strValue = strValue;
                 retVal = 0;
@@ -186,7 +186,7 @@ namespace arinc_1553_CSharpGUI
             }
             else if (this.dataType.ToUpper() == "INTEGER")
             {
-                UInt32 temp = (UInt32)((this.value.fValue - offset) / scaleFactor);
+                UInt32 temp = (UInt32)((this.value.s16Value - offset) / scaleFactor);
                 temp = (UInt32)(temp << (int)startBit);
                 temp &= mask;
                 mask = (UInt32)~mask;
@@ -205,10 +205,14 @@ namespace arinc_1553_CSharpGUI
             }
             else if (this.dataType.ToUpper() == "CODED")
             {
-                // The raw value is the position of the string in the coded type's value list. The
-                // word is overwritten and shifted, not merged into the existing bits.
-                buffer[0] = GetCodedStringRawValue(this.codedType, this.value.strValue, m_CodedTypes);
-                buffer[0] = (UInt16)(buffer[0] << (int)startBit);
+                // The raw value is the position of the string in the coded type's value list, merged
+                // into its field like the other types.
+                UInt32 temp = GetCodedStringRawValue(this.codedType, this.value.strValue, m_CodedTypes);
+                temp = (UInt32)(temp << (int)startBit);
+                temp &= mask;
+                mask = (UInt32)~mask;
+                buffer[0] = (UInt16)(buffer[0] & mask);
+                buffer[0] = (UInt16)(buffer[0] | temp);
             }
             else if (this.dataType == "BCD")
             {
@@ -251,7 +255,7 @@ namespace arinc_1553_CSharpGUI
         {
             string strTooltip = "Type " + this.dataType + "\nStartBit = " +
                                     this.startBit.ToString() + " NoofBits = " + this.length.ToString();
-            if(this.dataType != "CODED")
+            if(this.dataType.ToUpper() != "CODED")
             {
                 strTooltip += "\nScalingFactor " + this.scaleFactor.ToString() + " \nLow Range " + ((this.rangeLow != "") ? this.rangeLow : "n/a") + " High Range " + ((this.rangeHigh != "") ? this.rangeHigh : "n/a");
             }
@@ -261,7 +265,7 @@ namespace arinc_1553_CSharpGUI
         public string GetRangeTipText()
         {
             string strTooltip = "";
-            if (this.dataType != "CODED")
+            if (this.dataType.ToUpper() != "CODED")
             {
                 strTooltip += "Low Range = " + ((this.rangeLow != "") ? this.rangeLow : "n/a") + "\nHigh Range = " + ((this.rangeHigh != "") ? this.rangeHigh : "n/a");
             }
@@ -379,7 +383,7 @@ namespace arinc_1553_CSharpGUI
                     }
                     else
                     {
-                        this.m_defaultValue.fValue = 0;
+                        this.m_defaultValue.s16Value = 0;
                     }
                     retval = true;
                 }
@@ -387,7 +391,7 @@ namespace arinc_1553_CSharpGUI
                 {
                     try
                     {
-                        float newDefValue = float.Parse(newStrDefValue);
+                        Int16 newDefValue = Int16.Parse(newStrDefValue);
                         if ((this.rangeHigh.Length > 0) && (newDefValue > Int16.Parse(this.rangeHigh)))
                         {
                             retval = false;
@@ -400,7 +404,7 @@ namespace arinc_1553_CSharpGUI
                         }
                         else
                         {
-                            m_defaultValue.fValue = newDefValue;
+                            m_defaultValue.s16Value = newDefValue;
                             retval = true;
                         }
 
@@ -570,10 +574,14 @@ namespace arinc_1553_CSharpGUI
             }
             else if (this.dataType.ToUpper() == "CODED")
             {
-                // The coded position replaces the whole word before shifting. A failed match
-                // yields 0xFFFF shifted into place.
-                buffer[0] = GetCodedStringRawValue(this.codedType, this.value.strValue, m_CodedTypes);
-                buffer[0] = (buffer[0] << (int)startBit);
+                // The coded position is merged into its field. A failed match yields 0xFFFF,
+                // masked to the field.
+                UInt32 temp = GetCodedStringRawValue(this.codedType, this.value.strValue, m_CodedTypes);
+                temp = (UInt32)(temp << (int)startBit);
+                temp &= mask;
+                mask = ~mask;
+                buffer[0] = (buffer[0] & mask);
+                buffer[0] = (buffer[0] | temp);
             }
 
         }

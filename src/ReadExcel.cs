@@ -426,10 +426,11 @@ namespace arinc_1553_CSharpGUI
                 // mode code in bits 4-0. For RT 5, SA 3 and 4 words: (5 << 11) + (3 << 5) + 4 =
                 // 0x2800 + 0x60 + 4 = 0x2864.
                 pMsg.cw1 = (ushort)((pMsg.rtAddr1 << 11) + (pMsg.sa1 << 5) + (pMsg.wordCount_ModeCode));
-                if (pMsg.type == "RT --> BC")
+                if (pMsg.type == "RT --> BC" || (pMsg.type == "MODE" && pMsg.wordCount_ModeCode != 0x11))
                 {
-                    // RT --> BC sets the transmit bit, so the example above becomes 0x2C64. BC -->
-                    // RT, MODE and RT --> RT leave bit 10 clear in cw1. For RT --> RT, cw1 is
+                    // RT --> BC sets the transmit bit, so the example above becomes 0x2C64. A MODE
+                    // message carries the T/R bit that SetupBC sends: set for every mode code but
+                    // 0x11. BC --> RT and RT --> RT leave bit 10 clear in cw1. For RT --> RT, cw1 is
                     // therefore the receive command.
                     pMsg.cw1 += 0x0400;
                 }

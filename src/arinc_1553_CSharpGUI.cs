@@ -118,41 +118,42 @@ namespace arinc_1553_CSharpGUI
 
      /// <summary> Typedef Struct for format for MIL-STD-1553 messages. </summary>
 		[Serializable]
-		[StructLayout (LayoutKind.Explicit, Pack = 1)]
+		[StructLayout (LayoutKind.Sequential, Pack = 1)]
 		public struct MSGSTRUCT
 		{
 			/// <summary>
-			/// The explicit offsets make up the native message image byte for byte: thirteen 16-bit
-			/// words before the data block, then six after it, 100 bytes in all.
+			/// The fields in order, packed, make up the native message image byte for byte: twelve
+			/// 16-bit words before the data block, then six after it, 100 bytes in all. The layout is
+			/// sequential, since Mono copies an explicit layout's array field as raw bytes.
 			/// </summary>
-			[FieldOffset(0)]	public UInt16 wType;
-			[FieldOffset(2)]	public UInt16 wBlkSts;
-			[FieldOffset(4)]	public UInt16 wTimeTag;
-			[FieldOffset(6)]	public UInt16 wCmdWrd1;
-			[FieldOffset(8)]	public UInt16 wCmdWrd2;
-			[FieldOffset(10)]	public UInt16 wCmdWrd1Flg;
-			[FieldOffset(12)]	public UInt16 wCmdWrd2Flg;
-			[FieldOffset(14)]	public UInt16 wStsWrd1;
-			[FieldOffset(16)]	public UInt16 wStsWrd2;
-			[FieldOffset(18)]	public UInt16 wStsWrd1Flg;
-			[FieldOffset(20)]	public UInt16 wStsWrd2Flg;
-			[FieldOffset(22)]	public UInt16 wWordCount;
+			public UInt16 wType;
+			public UInt16 wBlkSts;
+			public UInt16 wTimeTag;
+			public UInt16 wCmdWrd1;
+			public UInt16 wCmdWrd2;
+			public UInt16 wCmdWrd1Flg;
+			public UInt16 wCmdWrd2Flg;
+			public UInt16 wStsWrd1;
+			public UInt16 wStsWrd2;
+			public UInt16 wStsWrd1Flg;
+			public UInt16 wStsWrd2Flg;
+			public UInt16 wWordCount;
 			/// <summary>
 			/// The card writes exactly 32 data words inline here, so SizeConst must stay 32 and the
 			/// next field must start at 24 + 32 * 2 = 88; wWordCount tells how many of them hold
 			/// data.
 			/// </summary>
-			[FieldOffset(24), MarshalAs(UnmanagedType.ByValArray, SizeConst=32)]	public UInt16[] aDataWrds;
+			[MarshalAs(UnmanagedType.ByValArray, SizeConst=32)]	public UInt16[] aDataWrds;
 			/// <summary>
 			/// The offsets must stay contiguous and 2 bytes apart, since moving one shifts every
 			/// later field against the card's layout.
 			/// </summary>
-			[FieldOffset(88)]	public UInt16 wBCCtrlWrd;
-			[FieldOffset(90)]	public UInt16 wBCGapTime;
-			[FieldOffset(92)]	public UInt16 wBCLoopBack1;
-			[FieldOffset(94)]	public UInt16 wTimeTag2;
-			[FieldOffset(96)]	public UInt16 wBCLoopBack1Flg;
-			[FieldOffset(98)]	public UInt16 wTimeTag3;
+			public UInt16 wBCCtrlWrd;
+			public UInt16 wBCGapTime;
+			public UInt16 wBCLoopBack1;
+			public UInt16 wTimeTag2;
+			public UInt16 wBCLoopBack1Flg;
+			public UInt16 wTimeTag3;
 		}
 		
         
