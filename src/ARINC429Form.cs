@@ -67,6 +67,7 @@ namespace arinc_1553_CSharpGUI
         {
             DataGridView grid = MIL1553Form.NewParameterGrid(numRows, "Label", "TX/RX", "Parameter", "Value", "Units", "Time stamp");
             grid.Tag = chanNo;
+            grid.ReadOnly = true;
             foreach (MsgArinc429 pMsg in pArincMsgs)
             {
                 if (pMsg.channel != chanNo.ToString() && pMsg.channel != "Both")

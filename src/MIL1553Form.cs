@@ -36,7 +36,7 @@ namespace arinc_1553_CSharpGUI
         }
 
         /// <summary>
-        /// A read-only grid of numRows rows with the given columns, for a tab page.
+        /// A grid of numRows rows with the given columns, for a tab page.
         /// </summary>
         public static DataGridView NewParameterGrid(ushort numRows, params string[] columns)
         {
@@ -55,7 +55,6 @@ namespace arinc_1553_CSharpGUI
             {
                 grid.Rows.Add(numRows);
             }
-            grid.ReadOnly = true;
             return grid;
         }
 
@@ -66,6 +65,10 @@ namespace arinc_1553_CSharpGUI
         {
             DataGridView grid = NewParameterGrid(numRows, "Message", "Parameter", "Value", "Units", "Time (us)", "Bus error");
             grid.Tag = pNode;
+            foreach (DataGridViewColumn column in grid.Columns)
+            {
+                column.ReadOnly = column.Index != COL_VALUE;
+            }
             foreach (Msg1553 pMsg in pFrame.msgs)
             {
                 foreach (EguParameter pEguParameter in pMsg.eguParams)
@@ -76,20 +79,12 @@ namespace arinc_1553_CSharpGUI
                     row.Cells[1].Value = pEguParameter.name;
                     row.Cells[3].Value = pEguParameter.units;
                     row.Cells[COL_VALUE].ToolTipText = pEguParameter.GetTooltipText();
+                    // Only the values of BC --> RT parameters can be edited
+                    row.Cells[COL_VALUE].ReadOnly = pMsg.type != "BC --> RT";
                 }
             }
             grid.CellBeginEdit += Grid_CellBeginEdit;
             grid.CellEndEdit += Grid_CellEndEdit;
-            // Only the values of BC --> RT parameters can be edited
-            grid.ReadOnly = false;
-            foreach (DataGridViewRow row in grid.Rows)
-            {
-                EguParameter pEguParameter = (EguParameter)row.Tag;
-                foreach (DataGridViewCell cell in row.Cells)
-                {
-                    cell.ReadOnly = cell.ColumnIndex != COL_VALUE || pEguParameter == null || pEguParameter.pMsg.type != "BC --> RT";
-                }
-            }
 
             TabPage page = new TabPage("Channel " + (devNum + 1));
             page.Controls.Add(grid);
