@@ -145,7 +145,7 @@ namespace arinc_1553_CSharpGUI
 			/// </summary>
 			[MarshalAs(UnmanagedType.ByValArray, SizeConst=32)]	public UInt16[] aDataWrds;
 			/// <summary>
-			/// The offsets must stay contiguous and 2 bytes apart, since moving one shifts every
+			/// The fields must stay in this order, each 2 bytes wide, since moving one shifts every
 			/// later field against the card's layout.
 			/// </summary>
 			public UInt16 wBCCtrlWrd;

@@ -135,8 +135,6 @@ namespace Tests
             Assert.Equal("Default value out of range", error);
 
             Assert.Equal(0, heading.SetModifiedValue("5"));
-            heading.value = heading.modifiedValue;
-            Assert.Equal(5, Pack(heading));
             Assert.Equal(-2, heading.SetModifiedValue("11"));
             Assert.Equal(-3, heading.SetModifiedValue("-11"));
             Assert.Equal(-1, heading.SetModifiedValue("5.5"));

@@ -34,7 +34,7 @@ namespace Tests
                 Assert.Equal("1250.5", Cell(chan1, "ST_ALTITUDE", MIL1553Form.COL_VALUE));
                 Assert.Equal("NAV", Cell(chan2, "DISP_MODE", MIL1553Form.COL_VALUE));
                 Assert.Equal("", Cell(chan1, "ST_COUNTER", MIL1553Form.COL_ERROR));
-                Assert.NotEqual("0", Cell(chan1, "ST_COUNTER", MIL1553Form.COL_TIME));
+                Assert.True(ulong.Parse(Cell(chan1, "ST_COUNTER", MIL1553Form.COL_TIME)) > 0);
 
                 // The MODE message is matched by its command word too
                 Assert.NotEqual(0, form.pFrames[0].msgs.Single(m => m.type == "MODE").getMsgRunTimeData().wBlkSts);

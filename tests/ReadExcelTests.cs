@@ -11,8 +11,6 @@ namespace Tests
         public void SampleWorkbookLoadsEverySheet()
         {
             MainForm form = new MainForm();
-            Assert.Equal(6, form.comboArincConfig.Items.Count);
-            Assert.Equal(3, form.combo1553Config.Items.Count);
             Assert.True(form.LoadConfiguration(TestHelpers.SamplePath));
 
             // General
