@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -521,8 +522,10 @@ namespace arinc_1553_CSharpGUI
             {
                 threadMsgGet.Priority = ThreadPriority.Highest;
             }
-            // The polling thread is started even when aceBCStart fails.
-            threadMsgGet.Start();
+            // The polling thread is started only when aceBCStart succeeds; StopBC aborts it either
+            // way.
+            if (result == 0)
+                threadMsgGet.Start();
 
             return  (result);
         }
@@ -567,8 +570,9 @@ namespace arinc_1553_CSharpGUI
 
             while (true)
             {
-                // Get the messages from the host buffer
-                result = GetHBufMsgDecoded(out msg, out count, out lostcount);
+                // Get the messages from the host buffer, with no message box on this thread for
+                // an error
+                result = aceBCGetHBufMsgDecoded(m_DevNum, out msg, out count, out lostcount, 0);
                 if (result != ACE_ERR_SUCCESS)
                 {
                     // this gets called quite a lot
@@ -721,9 +725,9 @@ namespace arinc_1553_CSharpGUI
 
         private string GetAceErrorStr(Int16 wResult)
         {
-            string strBuffer;
-            aceErrorStr(wResult, out strBuffer, 250);
-            return  (strBuffer);
+            StringBuilder strBuffer = new StringBuilder(250);
+            aceErrorStr(wResult, strBuffer, 250);
+            return  (strBuffer.ToString());
         }
 
         public string GetAceBSWExtErrorStr(ushort wBlkSts)
@@ -801,7 +805,7 @@ namespace arinc_1553_CSharpGUI
         [DllImport("emacepl.dll")]
         static private extern IntPtr aceGetBSWErrString(ushort wMode, UInt16 wBlkSts);
         [DllImport("emacepl.dll")]
-        static private extern  short aceErrorStr(Int16 nError, out string pBuffer, UInt16 wBufSize);
+        static private extern  short aceErrorStr(Int16 nError, StringBuilder pBuffer, UInt16 wBufSize);
         [DllImport("emacepl.dll")]
         static private extern short aceTestRegisters(short DevNum, out TESTRESULT pTest);
         [DllImport("emacepl.dll")]

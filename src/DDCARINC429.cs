@@ -540,6 +540,8 @@ namespace arinc_1553_CSharpGUI
 
         private void ThreadRx()
         {
+            // Its own result, since TxData, ScheduleTx and StopTx use s16Result meanwhile
+            short s16Result;
             ulong timestamp;
             byte labelRx;
             byte firstChannel;

@@ -538,9 +538,8 @@ namespace arinc_1553_CSharpGUI
             //which is also the width of the EGU parameter
             uint mask = 0x0000;
             // For length 8 and startBit 10 the mask is 0x0003FC00, bits 10 to 17. Starting from
-            // 0x7FFFF leaves 19 ones to shift out, and for other lengths some of the high bits
-            // stay set.
-            mask = (uint)~(((UInt32)0x7FFFF) << (int)length);
+            // all ones leaves exactly length ones, so no bit above the field is set.
+            mask = (uint)~(((UInt32)0xFFFFFFFF) << (int)length);
             mask = (uint)(mask << (int)startBit);
             if (this.dataType.ToUpper() == "UNSIGNED")
             {

@@ -239,7 +239,7 @@ namespace arinc_1553_CSharpGUI
                 pNode.Free();
                 return false;
             }
-            // StartBC starts the polling thread whatever its result, so StopBC must follow
+            // StopBC follows StartBC whatever its result
             result = pNode.StartBC(-1);
             running1553Nodes.Add(pNode);
             return result == DDC1553Node.ACE_ERR_SUCCESS;

@@ -59,27 +59,37 @@ namespace arinc_1553_CSharpGUI
                 return false;
             }
 
-            // The comparison ignores case. Every extension other than .xls, including .xlsx, goes
-            // to the OpenXml reader.
-            if (Path.GetExtension(m_fileName).ToUpper() == ".XLS")
+            try
             {
-                //1. Reading from a binary Excel file('97-2003 format; *.xls)
-                excelReader = ExcelReaderFactory.CreateBinaryReader(stream);
-            }
-            else
-            {
-                //2. Reading from a OpenXml Excel file(2007 format; *.xlsx)
-                excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream);
-            }
-
-            //3. DataSet - First row is not used as column names
-            dsresult = excelReader.AsDataSet(new ExcelDataSetConfiguration()
-            {
-                ConfigureDataTable = (_) => new ExcelDataTableConfiguration()
+                // The comparison ignores case. Every extension other than .xls, including .xlsx, goes
+                // to the OpenXml reader.
+                if (Path.GetExtension(m_fileName).ToUpper() == ".XLS")
                 {
-                    UseHeaderRow = false
+                    //1. Reading from a binary Excel file('97-2003 format; *.xls)
+                    excelReader = ExcelReaderFactory.CreateBinaryReader(stream);
                 }
-            });
+                else
+                {
+                    //2. Reading from a OpenXml Excel file(2007 format; *.xlsx)
+                    excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream);
+                }
+
+                //3. DataSet - First row is not used as column names
+                dsresult = excelReader.AsDataSet(new ExcelDataSetConfiguration()
+                {
+                    ConfigureDataTable = (_) => new ExcelDataTableConfiguration()
+                    {
+                        UseHeaderRow = false
+                    }
+                });
+            }
+            catch (Exception)
+            {
+                // A file that is not a readable workbook is closed again
+                stream.Close();
+                MessageBox.Show("Error reading Config file.", "Config file error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
 
             // The whole workbook is now held in dsresult, and all the Read methods work only from
             // it.
@@ -517,7 +527,7 @@ namespace arinc_1553_CSharpGUI
                     CodedType c = new CodedType();
                     c.type = strType;
                     int row = 1;
-                    while (true)
+                    while (row < last_row_no)
                     {
                         string strValue = dataTable.Rows[row][col].ToString().Trim();
                         if (strValue.Length != 0)
@@ -606,6 +616,8 @@ namespace arinc_1553_CSharpGUI
             for (byte channels = 0; channels < 2; channels++)
             {
                 Msg1553 prevMsg = null;
+                // A channel's first message starts its word counters afresh
+                messageName = "";
                 //Keeps track of displayed parameters
                 ushort displayRow = 0;
                 //reading messages
@@ -833,8 +845,8 @@ namespace arinc_1553_CSharpGUI
                         pEguParameter.pMsg = prevMsg;
                         currentMsgName = pEguParameter.pMsg.name;
 
-                        // messageName and the word counters are declared outside the channel loop.
-                        // They reset only when the message name changes between parameter rows.
+                        // The word counters reset when the message name changes between parameter
+                        // rows, and at the start of each channel.
                         if (currentMsgName != messageName)
                         {
                             //This is new message, iteration over
@@ -936,10 +948,16 @@ namespace arinc_1553_CSharpGUI
                 //Find this message 1553 message, in previously read messages
                 bool result = pFrame[devNum].FindMessageInList(messageName, ref pMsg);
 
-                // A blank second column adds nothing and raises no error. Only a named message
-                // that is missing from this channel's list stops loading.
+                // A blank second column adds nothing and raises no error. A named message that is
+                // missing from this channel's list, or comes before any minor frame, stops loading.
                 if (result)
                 {
+                    if (pMinorFrame == null)
+                    {
+                        MessageBox.Show("In \"Frames\" sheet, message name \"" + messageName + "\" in row " + (i + 1) + " comes before any minor frame.",
+                            "Config file error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return false;
+                    }
                     //Add this message to the minor frame
                     pMinorFrame.msgs.Add(pMsg);
                 }
@@ -955,8 +973,10 @@ namespace arinc_1553_CSharpGUI
                     }
                 }
             }
-            // Stores the final minor frame, since no later frame name closes it.
-            pFrame[devNum].minorFrames.Add(pMinorFrame);
+            // Stores the final minor frame, since no later frame name closes it. A sheet with no
+            // minor frame adds none.
+            if (pMinorFrame != null)
+                pFrame[devNum].minorFrames.Add(pMinorFrame);
 
             return true;
         }

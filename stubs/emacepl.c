@@ -14,6 +14,7 @@
  * Built by src/arinc_1553_CSharpGUI.csproj with gcc into libemacepl.so beside the program.
  */
 #include <pthread.h>
+#include <stdio.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -498,12 +499,13 @@ const char *aceGetBSWErrString(uint16_t mode, uint16_t blk_sts)
     return "";
 }
 
-short aceErrorStr(short error, char **buffer, uint16_t size)
+/* Writes the text of the error into the caller's buffer of size characters */
+short aceErrorStr(short error, char *buffer, uint16_t size)
 {
     static const char *texts[] = { "Success", "Invalid device number", "Device already initialized",
         "Device not initialized", "Device not in bus-controller mode", "Invalid parameter",
         "ID not created", "Bus controller already running", "Host buffer not installed" };
-    *buffer = strdup(error <= 0 && error > -(short)(sizeof texts / sizeof texts[0]) ? texts[-error] : "Unknown error");
+    snprintf(buffer, size, "%s", error <= 0 && error > -(short)(sizeof texts / sizeof texts[0]) ? texts[-error] : "Unknown error");
     return 0;
 }
 

@@ -69,10 +69,12 @@ namespace Tests
         {
             EguParameterArinc429 counter = Param429("UNSIGNED", 10, 8, 4);
             EguParameterArinc429 heading = Param429("INTEGER", 20, 6, 1);
-            EguParameterArinc429 fine = Param429("REALIEEE754", 26, 3, 0.125);
+            EguParameterArinc429 fine = Param429("REALIEEE754", 29, 3, 0.125);
             EguParameterArinc429 mode = Param429("CODED", 18, 2, 1);
+            // A short field at a low bit, packed last, keeps the high bits of the word
+            EguParameterArinc429 sdi = Param429("UNSIGNED", 8, 2, 1);
             MsgArinc429 pMsg = new MsgArinc429();
-            foreach (EguParameterArinc429 pEguParameter in new[] { counter, heading, fine, mode })
+            foreach (EguParameterArinc429 pEguParameter in new[] { counter, heading, fine, mode, sdi })
             {
                 pMsg.AddNewEguParameter(pEguParameter);
             }
@@ -80,13 +82,14 @@ namespace Tests
             heading.value.s19Value = -9;
             fine.value.fValue = 0.625f;
             mode.value.strValue = "TEST";
+            sdi.value.u19Value = 2;
 
             uint[] word = { 0x84 };
             foreach (EguParameterArinc429 pEguParameter in pMsg.eguParams)
             {
                 pEguParameter.GetRawValue(word, codedTypes);
             }
-            Assert.Equal(0x84u | (250u << 10) | (3u << 18) | (0x37u << 20) | (5u << 26), word[0]);
+            Assert.Equal(0x84u | (2u << 8) | (250u << 10) | (3u << 18) | (0x37u << 20) | (5u << 29), word[0]);
 
             pMsg.setMsgRuntimeData(word[0], 7, 1);
             pMsg.DoEguConversionForAllParams(codedTypes);

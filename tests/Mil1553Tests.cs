@@ -95,6 +95,9 @@ namespace Tests
                 shown = TestHelpers.CloseMessageBox(() => Assert.Equal(-10000, pNode.Initialize()));
                 Assert.Contains("not free", shown);
                 Assert.Equal("Invalid Word", pNode.GetAceBSWExtErrorStr(0x1100));
+                // The card's text for the error comes with it
+                shown = TestHelpers.CloseMessageBox(() => Assert.NotEqual(0, pNode.StartBC(-1)));
+                Assert.Contains("returned -6(ID not created)", shown);
             }
             finally
             {

@@ -59,6 +59,19 @@ namespace Tests
             Assert.Equal(10u, heading.startBit);
         }
 
+        [Fact]
+        public void WordCountsOfChannel2StartAfresh()
+        {
+            // DISP_CMD is the last message with parameters on channel 1 and the first on channel 2
+            DataSet workbook = TestHelpers.ReadWorkbook(TestHelpers.SamplePath);
+            workbook.Tables[1].Rows[7][9] = "Both";
+            workbook.Tables[2].Rows[1][0] = "//SYNC_A";
+            MainForm form = new MainForm();
+            Assert.True(form.LoadConfiguration(TestHelpers.WriteWorkbook(workbook)));
+            Assert.Equal(2, form.pFrames[0].msgs.Single(m => m.name == "DISP_CMD").wordInfo[0].numOfParameters);
+            Assert.Equal(2, form.pFrames[1].msgs.Single(m => m.name == "DISP_CMD").wordInfo[0].numOfParameters);
+        }
+
         [Theory]
         [InlineData(-1, 0, 0, "", "Error opening Config file.")]
         [InlineData(0, 1, 0, "Once", "RETRY_TYPE is invalid")]
@@ -66,6 +79,7 @@ namespace Tests
         [InlineData(2, 3, 2, "FLOAT", "DATATYPE in row 4 and column 3 is invalid")]
         [InlineData(3, 2, 1, "NAV_NONE", "\"NAV_NONE\" in row 3 not found in messages sheet")]
         [InlineData(4, 2, 1, "NAV_CMD", "\"NAV_CMD\" in row 3 not found in messages sheet")]
+        [InlineData(3, 1, 0, "", "\"SYNC_A\" in row 2 comes before any minor frame")]
         [InlineData(5, 1, 1, "209", "label value in row 2 and column 2 is invalid")]
         [InlineData(6, 1, 0, "ALT_NONE", "\"ALT_NONE\" in row 2 not found in 429-Labels sheet")]
         [InlineData(7, 0, 1, "", "coded type in column 2 should not be blank")]
