@@ -527,6 +527,8 @@ namespace arinc_1553_CSharpGUI
                     CodedType c = new CodedType();
                     c.type = strType;
                     int row = 1;
+                    // Stops at the end of the sheet when a column has no blank cell below its
+                    // values, and reads none when the sheet has only its header row.
                     while (row < last_row_no)
                     {
                         string strValue = dataTable.Rows[row][col].ToString().Trim();
@@ -537,10 +539,6 @@ namespace arinc_1553_CSharpGUI
                         else
                             break;
                         row++;
-                        // Stops at the end of the sheet when a column has no blank cell below its
-                        // values.
-                        if (row == last_row_no)
-                            break;
                     }
                     // Types are appended to the caller's list; the list is not cleared first.
                     m_CodedTypes.Add(c);
