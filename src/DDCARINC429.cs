@@ -34,7 +34,7 @@ namespace arinc_1553_CSharpGUI
         public Thread threadRx;
 
         // Reference to the Form
-        ARINC429Form pForm1;
+        ARINC429Form pFormArinc429;
 
         // References to other forms
         BuiltInTestForm pFormBuiltInTest;
@@ -142,7 +142,7 @@ namespace arinc_1553_CSharpGUI
         {
             pArincMsgs = arincMsgs;
             // Set the reference to the Form
-            pForm1 = pFormArinc429Hdl;
+            pFormArinc429 = pFormArinc429Hdl;
             m_CodedTypes = paraCodedTypes;
             m_arincConfig = (ArincConfiguration)arincConfig;
 
