@@ -468,7 +468,7 @@ namespace arinc_1553_CSharpGUI
 
             // Installs a host buffer of 1,048,576 for the decoded messages that the polling thread
             // reads.
-            result = aceBCInstallHBuf(m_DevNum, (uint)(1024 * 1024));
+            result = aceBCInstallHBuf(m_DevNum, 1024 * 1024);
             if (result != 0)
             {
                 MessageBox.Show("Error! aceBCInstallHBuf returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -399,7 +399,7 @@ namespace arinc_1553_CSharpGUI
         {
             // The results are added together, so any nonzero sum counts as failure, but the total
             // no longer tells which call failed. Two error codes can also cancel out to zero.
-            s16Result = EnableTx(s16Card, (short)chanNo, DD429_ENABLE);
+            s16Result = EnableTx(s16Card, chanNo, DD429_ENABLE);
             // The low-speed configurations pass speed 0 and every other configuration passes 1;
             // EnableRx uses the same rule, so both directions on a channel run at the same speed.
             if (m_arincConfig == ArincConfiguration.LowSpeed_Channel1 ||
@@ -424,7 +424,7 @@ namespace arinc_1553_CSharpGUI
 
         public short DisableTx(byte chanNo)
         {
-            s16Result = EnableTx(s16Card, (short)chanNo, DD429_DISABLE);
+            s16Result = EnableTx(s16Card, chanNo, DD429_DISABLE);
             if (s16Result != ERR_SUCCESS)
             {
                 MessageBox.Show("Disable Tx Failed", "ARINC 429 Tx Channel Disable", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -455,7 +455,7 @@ namespace arinc_1553_CSharpGUI
             s16Result += EnableRxHostBuffer(s16Card, chanNo, 0);
             s16Result += EnableTimeStamp(s16Card, chanNo, DD429_ENABLE);
             s16Result += EnableFilter(s16Card, chanNo, DD429_DISABLE);
-            s16Result += EnableRx(s16Card, (short)chanNo, DD429_ENABLE);
+            s16Result += EnableRx(s16Card, chanNo, DD429_ENABLE);
             if (s16Result != ERR_SUCCESS)
             {
                 MessageBox.Show("Enable Rx Failed", "ARINC 429 Rx Channel Enable", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -596,15 +596,15 @@ namespace arinc_1553_CSharpGUI
                             for (int i = 0; i < u16NumMsgsRead; i++)
                             {
                                 message = "Channel = " + u8Chan.ToString() + ", Data = 0x"
-                                    + ((UInt32)sRxHbufMessages[i].u32Data).ToString("X8") + ", TT High = 0x" + ((UInt32)sRxHbufMessages[i].u32StampHigh).ToString("X8") + ", TT Low = 0x"
-                                    + ((UInt32)sRxHbufMessages[i].u32StampLow).ToString("X8") + Environment.NewLine;
+                                    + sRxHbufMessages[i].u32Data.ToString("X8") + ", TT High = 0x" + sRxHbufMessages[i].u32StampHigh.ToString("X8") + ", TT Low = 0x"
+                                    + sRxHbufMessages[i].u32StampLow.ToString("X8") + Environment.NewLine;
 
                                 bool labelFind = false;
                                 // ARINC 429 sends the label least-significant bit first, so the
                                 // low byte arrives bit-reversed; it is flipped before being
                                 // matched against labelValue. Example: a low byte of 0x80 becomes
                                 // label 0x01.
-                                labelRx = (byte)((UInt32)sRxHbufMessages[i].u32Data & 0xFF);
+                                labelRx = (byte)(sRxHbufMessages[i].u32Data & 0xFF);
                                 labelRx = ReverseBits(labelRx);
                                 foreach (MsgArinc429 item in pArincMsgs)
                                 {

@@ -168,17 +168,17 @@ namespace arinc_1553_CSharpGUI
             // For length 4 and startBit 3 the mask's low 16 bits are 0x0078, bits 3 to 6. The bits
             // above 16 are not cleared, but they vanish when the result is cast to UInt16.
             mask = (uint)~(0xFFFF << (int)length);
-            mask = (uint)(mask << (int)startBit);
+            mask = mask << (int)startBit;
             if (this.dataType.ToUpper() == "UNSIGNED")
             {
                 // The raw count is (value - offset) / scaleFactor, truncated toward zero by the
                 // cast. For example, 100 with offset 0 and scaleFactor 0.5 gives 200.
                 UInt32 temp = (UInt32)((this.value.u16Value - offset) / scaleFactor);
-                temp = (UInt32)(temp << (int)startBit);
+                temp = temp << (int)startBit;
                 // Masking keeps a count wider than the field from spilling into neighbouring bits.
                 // Only the low length bits survive.
                 temp &= mask;
-                mask = (UInt32)~mask;
+                mask = ~mask;
                 // The field is cleared first so that the OR that follows sets exactly the new
                 // bits.
                 buffer[0] = (UInt16)(buffer[0] & mask);
@@ -187,19 +187,19 @@ namespace arinc_1553_CSharpGUI
             else if (this.dataType.ToUpper() == "INTEGER")
             {
                 UInt32 temp = (UInt32)((this.value.s16Value - offset) / scaleFactor);
-                temp = (UInt32)(temp << (int)startBit);
+                temp = temp << (int)startBit;
                 temp &= mask;
-                mask = (UInt32)~mask;
+                mask = ~mask;
                 buffer[0] = (UInt16)(buffer[0] & mask);
                 buffer[0] = (UInt16)(buffer[0] | temp);
             }
             else if (this.dataType.ToUpper() == "REALIEEE754")
             {
                 Double temp1 = ((this.value.fValue - offset) / scaleFactor);
-                UInt32 temp2 = (UInt32)((UInt32)temp1);
-                temp2 = (UInt32)(temp2 << (int)startBit);
+                UInt32 temp2 = (UInt32)temp1;
+                temp2 = temp2 << (int)startBit;
                 temp2 &= mask;
-                mask = (UInt32)~mask;
+                mask = ~mask;
                 buffer[0] = (UInt16)(buffer[0] & mask);
                 buffer[0] = (UInt16)(buffer[0] | temp2);
             }
@@ -208,9 +208,9 @@ namespace arinc_1553_CSharpGUI
                 // The raw value is the position of the string in the coded type's value list, merged
                 // into its field like the other types.
                 UInt32 temp = GetCodedStringRawValue(this.codedType, this.value.strValue, m_CodedTypes);
-                temp = (UInt32)(temp << (int)startBit);
+                temp = temp << (int)startBit;
                 temp &= mask;
-                mask = (UInt32)~mask;
+                mask = ~mask;
                 buffer[0] = (UInt16)(buffer[0] & mask);
                 buffer[0] = (UInt16)(buffer[0] | temp);
             }
@@ -539,14 +539,14 @@ namespace arinc_1553_CSharpGUI
             uint mask = 0x0000;
             // For length 8 and startBit 10 the mask is 0x0003FC00, bits 10 to 17. Starting from
             // all ones leaves exactly length ones, so no bit above the field is set.
-            mask = (uint)~(((UInt32)0xFFFFFFFF) << (int)length);
-            mask = (uint)(mask << (int)startBit);
+            mask = ~(0xFFFFFFFF << (int)length);
+            mask = mask << (int)startBit;
             if (this.dataType.ToUpper() == "UNSIGNED")
             {
                 // The count is (value - offset) / scaleFactor, truncated by the cast. For example,
                 // 300 with offset 100 and scaleFactor 2 gives 100.
                 UInt32 temp = (UInt32)((this.value.u19Value - offset) / scaleFactor);
-                temp = (UInt32)(temp << (int)startBit);
+                temp = temp << (int)startBit;
                 temp &= mask;
                 mask = ~mask;
                 buffer[0] = (buffer[0] & mask);
@@ -555,7 +555,7 @@ namespace arinc_1553_CSharpGUI
             else if (this.dataType.ToUpper() == "INTEGER")
             {
                 UInt32 temp = (UInt32)((this.value.s19Value - offset) / scaleFactor);
-                temp = (UInt32)(temp << (int)startBit);
+                temp = temp << (int)startBit;
                 temp &= mask;
                 mask = ~mask;
                 buffer[0] = (buffer[0] & mask);
@@ -564,8 +564,8 @@ namespace arinc_1553_CSharpGUI
             else if (this.dataType.ToUpper() == "REALIEEE754")
             {
                 Double temp1 = ((this.value.fValue - offset) / scaleFactor);
-                UInt32 temp2 = (UInt32)((UInt32)temp1);
-                temp2 = (UInt32)(temp2 << (int)startBit);
+                UInt32 temp2 = (UInt32)temp1;
+                temp2 = temp2 << (int)startBit;
                 temp2 &= mask;
                 mask = ~mask;
                 buffer[0] = (buffer[0] & mask);
@@ -576,7 +576,7 @@ namespace arinc_1553_CSharpGUI
                 // The coded position is merged into its field. A failed match yields 0xFFFF,
                 // masked to the field.
                 UInt32 temp = GetCodedStringRawValue(this.codedType, this.value.strValue, m_CodedTypes);
-                temp = (UInt32)(temp << (int)startBit);
+                temp = temp << (int)startBit;
                 temp &= mask;
                 mask = ~mask;
                 buffer[0] = (buffer[0] & mask);

@@ -167,8 +167,8 @@ namespace arinc_1553_CSharpGUI
         {
             List<string> AllMsgs =new List<string>();
             bool SynAFound = false;
-            int last_row_no = dsresult.Tables[(int)EXCEL_SHEET_1553MESSAGES].Rows.Count;
-            var dataTable = dsresult.Tables[(int)EXCEL_SHEET_1553MESSAGES];
+            int last_row_no = dsresult.Tables[EXCEL_SHEET_1553MESSAGES].Rows.Count;
+            var dataTable = dsresult.Tables[EXCEL_SHEET_1553MESSAGES];
 
             // Row 0 holds headings because UseHeaderRow is off. Everywhere below, i + 1 is the row
             // number as shown in Excel.
@@ -514,10 +514,10 @@ namespace arinc_1553_CSharpGUI
             // column "MODE", "OFF", "ON", blank, "TEST", the type gets two values and "TEST" is
             // not read. Every column up to the last used one must have a name, so an empty column
             // in between is an error.
-            int last_col_no = dsresult.Tables[(int)EXCEL_SHEET_CODEDTYPES].Columns.Count;
-            var dataTable = dsresult.Tables[(int)EXCEL_SHEET_CODEDTYPES];
+            int last_col_no = dsresult.Tables[EXCEL_SHEET_CODEDTYPES].Columns.Count;
+            var dataTable = dsresult.Tables[EXCEL_SHEET_CODEDTYPES];
 
-            int last_row_no = dsresult.Tables[(int)EXCEL_SHEET_CODEDTYPES].Rows.Count;
+            int last_row_no = dsresult.Tables[EXCEL_SHEET_CODEDTYPES].Rows.Count;
 
             for (int col = 0; col < last_col_no; col++)
             {
@@ -607,8 +607,8 @@ namespace arinc_1553_CSharpGUI
             byte paramInSameWordCount=0;
             string currentMsgName;
             string messageName="";
-            int last_row_num = dsresult.Tables[(int)EXCEL_SHEET_1553PARAMETERS].Rows.Count;
-            var dataTable = dsresult.Tables[(int)EXCEL_SHEET_1553PARAMETERS];
+            int last_row_num = dsresult.Tables[EXCEL_SHEET_1553PARAMETERS].Rows.Count;
+            var dataTable = dsresult.Tables[EXCEL_SHEET_1553PARAMETERS];
 
             //For both channels
             for (byte channels = 0; channels < 2; channels++)
@@ -905,14 +905,14 @@ namespace arinc_1553_CSharpGUI
             ushort sheetNo = 0;
             if (devNum == 0)
             {
-                sheetNo = (ushort)EXCEL_SHEET_1553FRAMES_CHAN1;
+                sheetNo = EXCEL_SHEET_1553FRAMES_CHAN1;
             }
             else if (devNum == 1)
             {
-                sheetNo = (ushort)EXCEL_SHEET_1553FRAMES_CHAN2;
+                sheetNo = EXCEL_SHEET_1553FRAMES_CHAN2;
             }
-            int last_row_num = dsresult.Tables[(int)sheetNo].Rows.Count;
-            var dataTable = dsresult.Tables[(int)sheetNo];
+            int last_row_num = dsresult.Tables[sheetNo].Rows.Count;
+            var dataTable = dsresult.Tables[sheetNo];
             MinorFrame pMinorFrame = null;
 
             //Reading messages
@@ -985,8 +985,8 @@ namespace arinc_1553_CSharpGUI
         public bool ReadArincMessageListFromExcel()
         {
             List<string> AllMsgs = new List<string>();
-            int last_row_num = dsresult.Tables[(int)EXCEL_SHEET_ARINCMESSAGES].Rows.Count;
-            var dataTable = dsresult.Tables[(int)EXCEL_SHEET_ARINCMESSAGES];
+            int last_row_num = dsresult.Tables[EXCEL_SHEET_ARINCMESSAGES].Rows.Count;
+            var dataTable = dsresult.Tables[EXCEL_SHEET_ARINCMESSAGES];
 
             for (int row = 1; row < last_row_num; row++)
             {
@@ -1079,8 +1079,8 @@ namespace arinc_1553_CSharpGUI
         /// </summary>
         public bool ReadArincParameterListFromExcel(ref ushort numRowsChan1, ref ushort numRowsChan2, List<CodedType> m_CodedTypes)
         {
-            int last_row_num = dsresult.Tables[(int)EXCEL_SHEET_ARINCPARAMETERS].Rows.Count;
-            var dataTable = dsresult.Tables[(int)EXCEL_SHEET_ARINCPARAMETERS];
+            int last_row_num = dsresult.Tables[EXCEL_SHEET_ARINCPARAMETERS].Rows.Count;
+            var dataTable = dsresult.Tables[EXCEL_SHEET_ARINCPARAMETERS];
 
             MsgArinc429 pArincMsg = null;
             ushort displayRowNoChan1 = 0;
