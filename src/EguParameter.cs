@@ -195,13 +195,12 @@ namespace arinc_1553_CSharpGUI
             }
             else if (this.dataType.ToUpper() == "REALIEEE754")
             {
-                Double temp1 = ((this.value.fValue - offset) / scaleFactor);
-                UInt32 temp2 = (UInt32)temp1;
-                temp2 = temp2 << (int)startBit;
-                temp2 &= mask;
+                UInt32 temp = (UInt32)((this.value.fValue - offset) / scaleFactor);
+                temp = temp << (int)startBit;
+                temp &= mask;
                 mask = ~mask;
                 buffer[0] = (UInt16)(buffer[0] & mask);
-                buffer[0] = (UInt16)(buffer[0] | temp2);
+                buffer[0] = (UInt16)(buffer[0] | temp);
             }
             else if (this.dataType.ToUpper() == "CODED")
             {
@@ -563,13 +562,12 @@ namespace arinc_1553_CSharpGUI
             }
             else if (this.dataType.ToUpper() == "REALIEEE754")
             {
-                Double temp1 = ((this.value.fValue - offset) / scaleFactor);
-                UInt32 temp2 = (UInt32)temp1;
-                temp2 = temp2 << (int)startBit;
-                temp2 &= mask;
+                UInt32 temp = (UInt32)((this.value.fValue - offset) / scaleFactor);
+                temp = temp << (int)startBit;
+                temp &= mask;
                 mask = ~mask;
                 buffer[0] = (buffer[0] & mask);
-                buffer[0] = (buffer[0] | temp2);
+                buffer[0] = (buffer[0] | temp);
             }
             else if (this.dataType.ToUpper() == "CODED")
             {

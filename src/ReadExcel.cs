@@ -178,7 +178,6 @@ namespace arinc_1553_CSharpGUI
 
                 //Ignore blank rows
                 pMsg.name = dataTable.Rows[i][0].ToString().Trim();
-                pMsg.name = pMsg.name.Trim();
                 if (pMsg.name.Length == 0)
                 {
                     continue;
@@ -994,7 +993,6 @@ namespace arinc_1553_CSharpGUI
 
                 //Ignore blank rows
                 pMsg.labelName = dataTable.Rows[row][0].ToString().Trim();
-                pMsg.labelName = pMsg.labelName.Trim();
                 // Blank rows are skipped before the comment and duplicate checks, so they never
                 // enter AllMsgs.
                 if (pMsg.labelName.Length == 0)
