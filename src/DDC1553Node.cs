@@ -104,7 +104,7 @@ namespace arinc_1553_CSharpGUI
             pFormBuiltInTest.Invoke(pFormBuiltInTest.mMessageDelegate, "Testing.....");
 
             result = aceTestRegisters(DevNum, out pTest);
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 pFormBuiltInTest.Invoke(pFormBuiltInTest.mMessageDelegate, "Register Test\n");
                 PrintOutError(result);
@@ -130,7 +130,7 @@ namespace arinc_1553_CSharpGUI
             pFormBuiltInTest.Invoke(pFormBuiltInTest.mMessageDelegate, "Testing.....");
 
             result = aceTestMemory(DevNum, out pTest, wValue);
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 pFormBuiltInTest.Invoke(pFormBuiltInTest.mMessageDelegate, "Memory Test\n");
                 PrintOutError(result);
@@ -156,7 +156,7 @@ namespace arinc_1553_CSharpGUI
             pFormBuiltInTest.Invoke(pFormBuiltInTest.mMessageDelegate, "Testing.....");
 
             result = aceTestIrqs(DevNum, out pTest);
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 pFormBuiltInTest.Invoke(pFormBuiltInTest.mMessageDelegate, "IRQ Test\n");
                 PrintOutError(result);
@@ -249,7 +249,7 @@ namespace arinc_1553_CSharpGUI
                 result = aceInitialize(m_DevNum, ACE_ACCESS_CARD, ACE_MODE_BC, 0, 0, 0);
             }
 
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 MessageBox.Show("aceInitialize Failed", "1553 Card Initialisation", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -314,7 +314,7 @@ namespace arinc_1553_CSharpGUI
                     break;
             }
 
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 MessageBox.Show("Error! aceBCSetMsgRetry returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return (result);
@@ -339,7 +339,7 @@ namespace arinc_1553_CSharpGUI
                 // Each message gets its own 32-word data block, filled with the same pattern until
                 // real data is written.
                 result = aceBCDataBlkCreate(m_DevNum, nMsgBlk, 32, dataBuff, 32);
-                if (result != 0)
+                if (result != ACE_ERR_SUCCESS)
                 {
                     MessageBox.Show("Error! aceBCDataBlkCreate returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return (result);
@@ -390,7 +390,7 @@ namespace arinc_1553_CSharpGUI
                     return (-1001);
                 }
                         
-                if (result != 0)
+                if (result != ACE_ERR_SUCCESS)
                 {
                     MessageBox.Show("Error! aceBCMsgCreate returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return (result);
@@ -400,7 +400,7 @@ namespace arinc_1553_CSharpGUI
                 // This only works because each message creates exactly one block of each kind.
                 msg.msgID = nMsgBlk;
                 result = aceBCOpCodeCreate(m_DevNum, nMsgBlk, ACE_OPCODE_XEQ, ACE_CNDTST_ALWAYS, (uint)nMsgBlk, 0, 0);
-                if (result != 0)
+                if (result != ACE_ERR_SUCCESS)
                 {
                     MessageBox.Show("Error! aceBCOpCodeCreate for XEQ returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return (result);
@@ -433,7 +433,7 @@ namespace arinc_1553_CSharpGUI
 
 
                 result = aceBCFrameCreate(m_DevNum, (short)(index + 1), ACE_FRAME_MINOR, aOpCodeIDs, opcount, 0, 0);
-                if (result != 0)
+                if (result != ACE_ERR_SUCCESS)
                 {
                     MessageBox.Show("Error! aceBCFrameCreate returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return (result);
@@ -443,7 +443,7 @@ namespace arinc_1553_CSharpGUI
                 // XEQ opcode IDs reuse the message numbers, starting at 1. These ID ranges must
                 // not overlap, so there must be fewer than 1000 messages.
                 result = aceBCOpCodeCreate(m_DevNum, (short)(1000 + index), ACE_OPCODE_CAL, ACE_CNDTST_ALWAYS, (uint)(index + 1), 0, 0);
-                if (result != 0)
+                if (result != ACE_ERR_SUCCESS)
                 {
                     MessageBox.Show("Error! aceBCOpCodeCreate for CAL returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return (result);
@@ -460,7 +460,7 @@ namespace arinc_1553_CSharpGUI
             // The minor frame time is the configured period multiplied by 10. For example, a
             // period of 20 gives 200. The result is cast to ushort, so periods above 6553 wrap.
             result = aceBCFrameCreate(m_DevNum, MJR, ACE_FRAME_MAJOR, opcode, (ushort)nMajOpIDs, (ushort)(pFrame.minorFramePeriod * 10), 0);
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 MessageBox.Show("Error! aceBCFrameCreate for MJR returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return  (result);
@@ -469,7 +469,7 @@ namespace arinc_1553_CSharpGUI
             // Installs a host buffer of 1,048,576 for the decoded messages that the polling thread
             // reads.
             result = aceBCInstallHBuf(m_DevNum, 1024 * 1024);
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 MessageBox.Show("Error! aceBCInstallHBuf returned " + result + "(" + GetAceErrorStr(result) + ")", "SetupBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return  (result);
@@ -505,7 +505,7 @@ namespace arinc_1553_CSharpGUI
             short result = 0;
 
             result = aceBCStart(m_DevNum, MJR, repeatCount);
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 MessageBox.Show("Error! aceBCStart returned " + result + "(" + GetAceErrorStr(result) + ")", "StartBC", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 isBCRunning = false;
@@ -524,7 +524,7 @@ namespace arinc_1553_CSharpGUI
             }
             // The polling thread is started only when aceBCStart succeeds; StopBC aborts it either
             // way.
-            if (result == 0)
+            if (result == ACE_ERR_SUCCESS)
                 threadMsgGet.Start();
 
             return  (result);
@@ -572,7 +572,7 @@ namespace arinc_1553_CSharpGUI
             {
                 // Get the messages from the host buffer, with no message box on this thread for
                 // an error
-                result = aceBCGetHBufMsgDecoded(m_DevNum, out msg, out count, out lostcount, 0);
+                result = aceBCGetHBufMsgDecoded(m_DevNum, out msg, out count, out lostcount, ACE_BC_MSGLOC_NEXT_PURGE);
                 if (result != ACE_ERR_SUCCESS)
                 {
                     // this gets called quite a lot
@@ -599,7 +599,7 @@ namespace arinc_1553_CSharpGUI
                                         {
                                             // check if the bus is match
                                             if (((msg.wBCCtrlWrd & ACE_BCCTRL_CHL_A) == ACE_BCCTRL_CHL_A && pMsg.bus == "BUS_A") ||
-                                                ((msg.wBCCtrlWrd & ACE_BCCTRL_CHL_A) == 0 && pMsg.bus == "BUS_B"))
+                                                ((msg.wBCCtrlWrd & ACE_BCCTRL_CHL_A) == ACE_BCCTRL_CHL_B && pMsg.bus == "BUS_B"))
                                             {
                                                 bGetMsg = true;
                                             }
@@ -616,7 +616,7 @@ namespace arinc_1553_CSharpGUI
                                     else
                                     {
                                         if (((msg.wBCCtrlWrd & ACE_BCCTRL_CHL_A) == ACE_BCCTRL_CHL_A && pMsg.bus == "BUS_A") ||
-                                            ((msg.wBCCtrlWrd & ACE_BCCTRL_CHL_A) == 0 && pMsg.bus == "BUS_B"))
+                                            ((msg.wBCCtrlWrd & ACE_BCCTRL_CHL_A) == ACE_BCCTRL_CHL_B && pMsg.bus == "BUS_B"))
                                         {
                                             bGetMsg = true;
                                         }
@@ -693,9 +693,9 @@ namespace arinc_1553_CSharpGUI
 
             // Reads one decoded message from the host buffer. It also reports how many messages
             // are waiting and how many were lost.
-            short result = aceBCGetHBufMsgDecoded(m_DevNum, out p1553Msg, out pdwMsgCount, out pdwLostCount, 0);
+            short result = aceBCGetHBufMsgDecoded(m_DevNum, out p1553Msg, out pdwMsgCount, out pdwLostCount, ACE_BC_MSGLOC_NEXT_PURGE);
 
-            if (result != 0)
+            if (result != ACE_ERR_SUCCESS)
             {
                 MessageBox.Show("Error! aceBCGetHBufMsgDecoded returned " + result + "(" + GetAceErrorStr(result) + ")", "GetHBufMsgDecoded", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return (result);

@@ -321,7 +321,7 @@ namespace arinc_1553_CSharpGUI
 
             // The timestamp is configured and then reset before any channel is enabled, so receive
             // time tags start counting from initialisation.
-            s16Result = ConfigTimeStamp(s16Card, 0, 7, timeTagResolution);
+            s16Result = ConfigTimeStamp(s16Card, (byte)TimeStampFormat.TT48, (byte)TimeStampRollover.TTRO_48, timeTagResolution);
             if (s16Result != ERR_SUCCESS)
             {
                 MessageBox.Show("ConfigTimeStamp Failed", "ARINC 429 Card Initialisation", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -406,11 +406,11 @@ namespace arinc_1553_CSharpGUI
                 m_arincConfig == ArincConfiguration.LowSpeed_Channel2 ||
                 m_arincConfig == ArincConfiguration.LowSpeed_Channel1_2)
             {
-                s16Result += SetTxSpeed(s16Card, chanNo, 0);
+                s16Result += SetTxSpeed(s16Card, chanNo, (short)Speed.DD429_LOW_SPEED);
             }
             else
             {
-                s16Result += SetTxSpeed(s16Card, chanNo, 1);
+                s16Result += SetTxSpeed(s16Card, chanNo, (short)Speed.DD429_HIGH_SPEED);
 
             }
             if (s16Result != ERR_SUCCESS)
@@ -440,15 +440,15 @@ namespace arinc_1553_CSharpGUI
                 m_arincConfig == ArincConfiguration.LowSpeed_Channel2 ||
                 m_arincConfig == ArincConfiguration.LowSpeed_Channel1_2)
             {
-                s16Result = SetRxChannelSpeed(s16Card, chanNo, 0);
+                s16Result = SetRxChannelSpeed(s16Card, chanNo, (short)Speed.DD429_LOW_SPEED);
             }
             else
             {
-                s16Result = SetRxChannelSpeed(s16Card, chanNo, 1);
+                s16Result = SetRxChannelSpeed(s16Card, chanNo, (short)Speed.DD429_HIGH_SPEED);
             }
             // Each setup result is added to s16Result, so a single check below covers all seven
             // calls; the sum is what gets returned on failure.
-            s16Result += SetRxChannelParity(s16Card, chanNo, 0);
+            s16Result += SetRxChannelParity(s16Card, chanNo, (short)Parity.DD429_NO_PARITY);
             // The channel is put in FIFO mode with the host buffer enabled so ReadRxHostBuffer in
             // ThreadRx can drain it; the filter is disabled so every label is received.
             s16Result += SetRxChannelMode(s16Card, chanNo, FIFO_MODE);

@@ -113,9 +113,8 @@ namespace arinc_1553_CSharpGUI
         public bool ReadGeneralSheetFromExcel(out string LRU_Part_No, out string LRU_Serial_No)
         {
             // Settings come from the second sheet row (index 1), below the headings. The columns
-            // are retry type, minor frame period, LRU part number and LRU serial number. Tables[0]
-            // is the EXCEL_SHEET_GENERAL sheet.
-            var dataTable = dsresult.Tables[0];
+            // are retry type, minor frame period, LRU part number and LRU serial number.
+            var dataTable = dsresult.Tables[EXCEL_SHEET_GENERAL];
             // Both out parameters are assigned first, so they are set on every early return.
             LRU_Part_No = LRU_Serial_No = "";
             //Minor frame 1 and 2 will have same values 
@@ -610,7 +609,7 @@ namespace arinc_1553_CSharpGUI
             var dataTable = dsresult.Tables[EXCEL_SHEET_1553PARAMETERS];
 
             //For both channels
-            for (byte channels = 0; channels < 2; channels++)
+            for (byte channels = 0; channels < NUM_1553_CHANNELS; channels++)
             {
                 Msg1553 prevMsg = null;
                 // A channel's first message starts its word counters afresh
