@@ -26,17 +26,17 @@ namespace arinc_1553_CSharpGUI
         DataSet dsresult;
 
         IExcelDataReader excelReader;
-        MajorFrame[] pFrame; //0th index is for channel 1, 1st index is for channel 2
+        MajorFrame[] pFrames; //0th index is for channel 1, 1st index is for channel 2
         List<MsgArinc429> pArincMsgs;       //0-RX, 1-TX msgs
         string m_fileName;
 
         /// <summary>
-        /// The caller's array and list are filled in place. pFrame must hold one initialized
+        /// The caller's array and list are filled in place. pFrames must hold one initialized
         /// MajorFrame per channel (two in all), and pArincMsgs receives the 429 labels.
         /// </summary>
         public ReadExcel(string fileName, ref MajorFrame[] majFrame,ref List<MsgArinc429> arincMsgs)
         {
-            pFrame = majFrame;
+            pFrames = majFrame;
             pArincMsgs = arincMsgs;
             m_fileName = fileName;
         }
@@ -118,11 +118,11 @@ namespace arinc_1553_CSharpGUI
             // Both out parameters are assigned first, so they are set on every early return.
             LRU_Part_No = LRU_Serial_No = "";
             //Minor frame 1 and 2 will have same values 
-            pFrame[0].retryType = dataTable.Rows[1][0].ToString().Trim();
+            pFrames[0].retryType = dataTable.Rows[1][0].ToString().Trim();
             // The retry type must match one of the six names exactly, case included.
-            if (pFrame[0].retryType != "Once_on_Same_Bus" && pFrame[0].retryType != "Once_on_Alt_Bus"
-                && pFrame[0].retryType != "1st_2nd_on_Same_Bus" && pFrame[0].retryType != "1st_2nd_on_Alt_Bus"
-                && pFrame[0].retryType != "1st_on_Same_Bus-2nd_on_Alt_Bus" && pFrame[0].retryType != "1st_on_Alt_Bus-2nd_on_Same_Bus")
+            if (pFrames[0].retryType != "Once_on_Same_Bus" && pFrames[0].retryType != "Once_on_Alt_Bus"
+                && pFrames[0].retryType != "1st_2nd_on_Same_Bus" && pFrames[0].retryType != "1st_2nd_on_Alt_Bus"
+                && pFrames[0].retryType != "1st_on_Same_Bus-2nd_on_Alt_Bus" && pFrames[0].retryType != "1st_on_Alt_Bus-2nd_on_Same_Bus")
             {
                 MessageBox.Show("In \"General\" sheet, RETRY_TYPE is invalid. Valid values are:\n" +
                         "Once_on_Same_Bus\n" +
@@ -139,7 +139,7 @@ namespace arinc_1553_CSharpGUI
             {
                 // Must be a whole number from 0 to 65535. Decimal, negative or blank cells throw
                 // and are reported.
-                pFrame[0].minorFramePeriod = ushort.Parse(dataTable.Rows[1][1].ToString());
+                pFrames[0].minorFramePeriod = ushort.Parse(dataTable.Rows[1][1].ToString());
                
             }
             catch (Exception)
@@ -147,9 +147,9 @@ namespace arinc_1553_CSharpGUI
                 MessageBox.Show("In \"General\" sheet, minor frame period is invalid.", "Config file error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
-            // Channel 2 takes channel 1's settings, so both pFrame entries must already exist.
-            pFrame[1].retryType = pFrame[0].retryType;
-            pFrame[1].minorFramePeriod = pFrame[0].minorFramePeriod;
+            // Channel 2 takes channel 1's settings, so both pFrames entries must already exist.
+            pFrames[1].retryType = pFrames[0].retryType;
+            pFrames[1].minorFramePeriod = pFrames[0].minorFramePeriod;
           
             //LRU P/N, S/N
             LRU_Part_No = dataTable.Rows[1][2].ToString().Trim();
@@ -462,15 +462,15 @@ namespace arinc_1553_CSharpGUI
                 // parameters on whichever copy it finds, so each channel keeps its own.
                 if (pMsg.channel == "1")
                 {
-                    pFrame[0].msgs.Add(pMsg);
+                    pFrames[0].msgs.Add(pMsg);
                 }
                 else if (pMsg.channel == "2")
                 {
-                    pFrame[1].msgs.Add(pMsg);
+                    pFrames[1].msgs.Add(pMsg);
                 }
                 else
                 {
-                    pFrame[0].msgs.Add(pMsg);
+                    pFrames[0].msgs.Add(pMsg);
                     // Only the fields set above are copied. The copy starts with no parameters and
                     // empty word info.
                     Msg1553 pMsg2 = new Msg1553();
@@ -496,7 +496,7 @@ namespace arinc_1553_CSharpGUI
                         pMsg2.wordInfo[i_word].numOfParameters = 0;
                     }
 
-                    pFrame[1].msgs.Add(pMsg2);
+                    pFrames[1].msgs.Add(pMsg2);
                 }
             }
             return true;
@@ -609,7 +609,7 @@ namespace arinc_1553_CSharpGUI
             var dataTable = dsresult.Tables[EXCEL_SHEET_1553PARAMETERS];
 
             //For both channels
-            for (byte channels = 0; channels < NUM_1553_CHANNELS; channels++)
+            for (byte channel = 0; channel < NUM_1553_CHANNELS; channel++)
             {
                 Msg1553 prevMsg = null;
                 // A channel's first message starts its word counters afresh
@@ -642,7 +642,7 @@ namespace arinc_1553_CSharpGUI
                     else
                     {
                         prevMsg = new Msg1553();
-                        bool found = pFrame[channels].FindMessageInList(currentMsg, ref prevMsg);
+                        bool found = pFrames[channel].FindMessageInList(currentMsg, ref prevMsg);
 
                         // A name not found in this channel's list just skips the row, with no
                         // error. The 429 parameter sheet stops with an error in the same case.
@@ -887,7 +887,7 @@ namespace arinc_1553_CSharpGUI
 
                     }
                 }
-                numRows[channels] = displayRow;
+                numRows[channel] = displayRow;
             }
             return true;
         }
@@ -898,7 +898,7 @@ namespace arinc_1553_CSharpGUI
         public bool ReadFrameListFromExcel(byte devNum)
         {
             // devNum 0 reads the channel 1 frames sheet and devNum 1 the channel 2 sheet. Minor
-            // frames go into pFrame[devNum]. Message names are looked up only in that channel's
+            // frames go into pFrames[devNum]. Message names are looked up only in that channel's
             // list, so Read1553MessageListFromExcel must run first.
             ushort sheetNo = 0;
             if (devNum == 0)
@@ -933,7 +933,7 @@ namespace arinc_1553_CSharpGUI
                     // A name in the first column starts a new minor frame. The previous frame is
                     // stored only at this point; the last one is stored after the loop.
                     if (pMinorFrame != null)
-                        pFrame[devNum].minorFrames.Add(pMinorFrame);
+                        pFrames[devNum].minorFrames.Add(pMinorFrame);
                     pMinorFrame = new MinorFrame();
                     pMinorFrame.name = messageName;
                 }
@@ -942,7 +942,7 @@ namespace arinc_1553_CSharpGUI
                 messageName = dataTable.Rows[i][1].ToString().Trim();
 
                 //Find this message 1553 message, in previously read messages
-                bool result = pFrame[devNum].FindMessageInList(messageName, ref pMsg);
+                bool result = pFrames[devNum].FindMessageInList(messageName, ref pMsg);
 
                 // A blank second column adds nothing and raises no error. A named message that is
                 // missing from this channel's list, or comes before any minor frame, stops loading.
@@ -972,7 +972,7 @@ namespace arinc_1553_CSharpGUI
             // Stores the final minor frame, since no later frame name closes it. A sheet with no
             // minor frame adds none.
             if (pMinorFrame != null)
-                pFrame[devNum].minorFrames.Add(pMinorFrame);
+                pFrames[devNum].minorFrames.Add(pMinorFrame);
 
             return true;
         }
